@@ -1,0 +1,39 @@
+using System.Collections.Generic;
+using Jotunn.Extensions;
+using Jotunn.Managers;
+using UnityEngine;
+
+namespace ItemFavoriteFramework {
+    internal sealed class RollTally {
+        internal long Pid;
+        internal RollChoice Choice;
+        internal int Roll;
+        internal int Rerolls;
+    }
+
+    internal sealed class ServerRoll {
+        internal string RollId;
+        internal ZDOID Drop;
+        internal long Nonce;
+        internal ServerPeer Requester;
+        internal int RequestNo;
+        internal readonly List<long> Members = new List<long>();
+        internal readonly List<long> NotEligible = new List<long>();
+        internal float RollSeconds;
+        internal float ReserveSeconds;
+        internal ServerRollPhase Phase;
+        internal float Deadline;
+        internal readonly Dictionary<long, RollChoice> Votes = new Dictionary<long, RollChoice>();
+        internal string Label = "";
+        internal string GroupId = "";
+        internal string Source = "";
+        internal string Prefab = "";
+        internal int PrefabHash;
+        internal byte[] ItemBytes;
+        internal Vector3 Position;
+        internal RollOutcome Outcome;
+        internal long WinnerPid;
+        internal string WinnerName = "";
+        internal List<RollTally> Tallies = new List<RollTally>();
+    }
+}
