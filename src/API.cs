@@ -211,13 +211,13 @@ namespace ItemFavoriteFramework
             // Unchanged counts as success, as it does for marks.
             if (!Wishlists.TryParseCriteria(criteriaJson, out List<WishlistCriterion> criteria)) { return false; }
             WishResult result = Wishlists.Add(prefabName, criteria, false);
-            return result == WishResult.Ok || result == WishResult.Unchanged;
+            return result == WishResult.Added || result == WishResult.Unchanged;
         }
 
         public static bool AddWishlistEntryFromItem(ItemDrop.ItemData item)
         {
             WishResult result = Wishlists.AddFromItem(item);
-            return result == WishResult.Ok || result == WishResult.Unchanged;
+            return result == WishResult.Added || result == WishResult.Unchanged;
         }
 
         public static int RemoveWishlistEntries(string prefabName) { return Wishlists.RemoveByPrefab(prefabName); }

@@ -206,7 +206,7 @@ namespace ItemFavoriteFramework
 
                 long pid = PidOfPeer(uid);
                 var state = RollLocks.Resolve(zdo, pid);
-                if (state == LockState.None || state == LockState.ReservedForMe) return true;
+                if (state == LockState.Free || state == LockState.ReservedForMe) return true;
 
                 Logger.LogDebug($"Refused ownership of locked drop {zdo.m_uid} to peer {uid} (player {pid}).");
                 return false;
@@ -269,7 +269,7 @@ namespace ItemFavoriteFramework
             private static bool IsLocked(ItemDrop drop)
             {
                 // Locked for anyone, whoever the lock is for.
-                return RollLocks.Resolve(drop, 0L) != LockState.None;
+                return RollLocks.Resolve(drop, 0L) != LockState.Free;
             }
         }
     }

@@ -49,5 +49,10 @@ namespace ItemFavoriteFramework
 
             ValConfig.SaveOnSet(true);
         }
+
+        private void Update()
+        {
+            WorldTick.Run();
+        }
     }
 }

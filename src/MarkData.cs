@@ -107,6 +107,8 @@ namespace ItemFavoriteFramework
         }
     }
 
+    internal enum ItemMark { None, Favorite, Trash }
+
     internal enum MarkResult
     {
         Ok, Unchanged, Removed,
@@ -114,6 +116,7 @@ namespace ItemFavoriteFramework
         RefusedIsFavorite,  // trashing an item that is already a favorite
         ReadOnly,           // the character's data could not be loaded, so nothing may change
         InvalidItem,
-        UnknownSlot
+        UnknownSlot,
+        NotReady            // no character is loaded
     }
 }

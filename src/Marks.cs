@@ -119,7 +119,7 @@ namespace ItemFavoriteFramework
             }
             MarkStore.Commit();
             MarkEvents.Raise(item, "favorite", favorited);
-            return MarkResult.Changed;
+            return MarkResult.Ok;
         }
 
         /// <summary>Item-scope trash flag toggle. Mirrors SetItemFavorited: refuses to flag an item that is a Favorite, only clears the instance
@@ -150,7 +150,7 @@ namespace ItemFavoriteFramework
             }
             MarkStore.Commit();
             MarkEvents.Raise(item, "trash", trash);
-            return MarkResult.Changed;
+            return MarkResult.Ok;
         }
 
         internal static MarkResult ToggleItemFavorited(ItemDrop.ItemData item, Inventory owningInventory = null)
@@ -169,7 +169,7 @@ namespace ItemFavoriteFramework
             var changed = favorited ? data.Slots.Add(pos) : data.Slots.Remove(pos);
             if (!changed) return MarkResult.Unchanged;
             MarkStore.Commit();
-            return MarkResult.Changed;
+            return MarkResult.Ok;
         }
 
         internal static MarkResult ToggleSlotFavorited(Vector2i pos) => SetSlotFavorited(pos, !IsSlotFavorited(pos));

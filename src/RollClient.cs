@@ -330,7 +330,6 @@ internal static class RollClient
         string winnerName = pkg.ReadString();
         float claimSeconds = pkg.ReadSingle();
         string prefab = pkg.ReadString();
-        string source = pkg.ReadString();
         string label = pkg.ReadString();
         string groupId = pkg.ReadString();
 
@@ -364,7 +363,7 @@ internal static class RollClient
 
         string itemName = roll is not null ? roll.Name : Wishlists.DisplayName(prefab);
 
-        RollEvents.RaiseResult(rollId, "client", outcome, winner, winnerName, claimSeconds, prefab, source, label, tallies,
+        RollEvents.RaiseResult(rollId, "client", outcome, winner, winnerName, claimSeconds, prefab, label, groupId, tallies,
             pid => names.TryGetValue(pid, out string n) ? n : ClientSession.NameOf(pid), members);
 
         // Only a roll I took part in is mine to report.

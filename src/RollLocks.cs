@@ -123,4 +123,10 @@ namespace ItemFavoriteFramework {
             entries.Clear();
         }
     }
+
+    /// <summary>Who may take a drop right now, as seen by one player.</summary>
+    internal enum LockState { Free, Rolling, ReservedForMe, ReservedForOther }
+
+    /// <summary>A lock's phase, one byte on the wire.</summary>
+    internal enum LockPhase : byte { Free, Rolling, Reserved }
 }

@@ -217,4 +217,6 @@ namespace ItemFavoriteFramework
             catch (Exception e) { error = "unreadable (" + e.GetType().Name + ": " + e.Message + ")"; return false; }
         }
     }
+
+    internal enum WishResult { Added, Unchanged, Removed, Changed, ReadOnly, Full, InvalidItem, NotReady }
 }

@@ -21,7 +21,7 @@ namespace ItemFavoriteFramework
 
         private static readonly Dictionary<long, Shared> byPid = new Dictionary<long, Shared>();
 
-        internal static IEnumerable<Shared> All => byPid.Values;
+        internal static List<Shared> All => new List<Shared>(byPid.Values);
         internal static int Count => byPid.Count;
 
         internal static bool TryGet(long pid, out Shared shared) => byPid.TryGetValue(pid, out shared);

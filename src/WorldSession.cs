@@ -1,3 +1,4 @@
+using HarmonyLib;
 using UnityEngine;
 
 namespace ItemFavoriteFramework
@@ -77,5 +78,39 @@ namespace ItemFavoriteFramework
 
         private static readonly System.Collections.Generic.HashSet<string> reported =
             new System.Collections.Generic.HashSet<string>();
+    }
+
+    /// <summary>The game's connection and world events that start and stop the session.</summary>
+    internal static class WorldSessionPatches
+    {
+        /// <summary>Each new connection, on the server and on a client, carries the mod's messages.</summary>
+        [HarmonyPatch(typeof(ZNet), "OnNewConnection", typeof(ZNetPeer))]
+        internal static class NewConnection
+        {
+            private static void Postfix(ZNet __instance, ZNetPeer peer)
+            {
+                IffNet.RegisterRpcs(__instance, peer);
+            }
+        }
+
+        /// <summary>A peer leaving the server passes in its open rolls and withdraws its shared wishlist.</summary>
+        [HarmonyPatch(typeof(ZNet), "Disconnect", typeof(ZNetPeer))]
+        internal static class Disconnect
+        {
+            private static void Prefix(ZNet __instance, ZNetPeer peer)
+            {
+                if (__instance.IsServer()) ServerSession.OnDisconnect(peer);
+            }
+        }
+
+        /// <summary>Leaving the world.</summary>
+        [HarmonyPatch(typeof(ZNet), "Shutdown")]
+        internal static class Shutdown
+        {
+            private static void Postfix()
+            {
+                WorldSession.Reset();
+            }
+        }
     }
 }

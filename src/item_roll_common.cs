@@ -36,4 +36,11 @@ namespace ItemFavoriteFramework {
         internal string WinnerName = "";
         internal List<RollTally> Tallies = new List<RollTally>();
     }
+
+    /// <summary>A vote, one byte on the wire; ordered so Need beats Greed beats Pass.</summary>
+    internal enum RollChoice : byte { None = 0, Pass = 1, Greed = 2, Need = 3 }
+
+    internal enum RollOutcome : byte { Won, AllPassed, Cancelled }
+
+    internal enum ServerRollPhase { Validating, Rolling, Reserved, Free }
 }
