@@ -14,7 +14,13 @@ namespace UnityEngine
         private readonly int id = nextId++;
         internal bool destroyed;
 
-        public string name { get; set; } = "";
+        private string objectName = "";
+
+        public string name
+        {
+            get => this is Component c && c.gameObject != null ? c.gameObject.name : objectName;
+            set { if (this is Component c && c.gameObject != null) c.gameObject.name = value; else objectName = value; }
+        }
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => id;
@@ -246,7 +252,7 @@ namespace UnityEngine
         public Transform transform => owner?.transform;
         public string tag { get => owner.tag; set => owner.tag = value; }
 
-        internal void Attach(GameObject go) { owner = go; name = go.name; }
+        internal void Attach(GameObject go) { owner = go; }
 
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type t) => owner.GetComponent(t);
