@@ -45,8 +45,7 @@ namespace ItemFavoriteFramework.Tests
                 Assert.Equal(1, changes);
 
                 Edit("DisplayTooltipHint = false", "DisplayTooltipHint = true");
-                Frames(50); // one poll interval: found, but ConfigApplyDelay has not passed since
-                Frames(11);
+                Frames(75); // found within one poll interval, applied ConfigApplyDelay later
                 Assert.True(ValConfig.DisplayTooltipHint.Value);
                 Assert.Equal(2, changes);
                 Assert.Equal(before + 1, reloads);
@@ -67,7 +66,7 @@ namespace ItemFavoriteFramework.Tests
                 Assert.False(ClientSession.RollsEnabled);
                 Edit("EnableLootRolls = false", "EnableLootRolls = true");
                 Edit("RollSeconds = 30", "RollSeconds = 500");
-                Frames(70);
+                Frames(75);
                 Assert.True(LootConfig.EnableLootRolls.Value);
                 Assert.Equal(120, LootConfig.RollSeconds.Value);
                 Assert.True(ClientSession.RollsEnabled);

@@ -25,6 +25,7 @@ namespace ItemFavoriteFramework.Tests
         protected WorldTest()
         {
             Load();
+            MessageHud.s_messages.Clear();
             StartWorld();
         }
 
