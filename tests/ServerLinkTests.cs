@@ -19,90 +19,16 @@ namespace ItemFavoriteFramework.Tests
         private const string WelcomeLine = "The server runs ItemFavoriteFramework 1.0.0: loot rolls off, wishlist sharing on.";
         private const string Prefix = "BralaDex.ItemFavoriteFramework.";
 
-        private static int FreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        /// <summary>One game process of the example: input lines in, printed lines kept.</summary>
-        private sealed class Game : IDisposable
-        {
-            private readonly Process process;
-            private readonly List<string> lines = new List<string>();
-
-            internal Game(string args)
-            {
-                string dll = Path.Combine(AppContext.BaseDirectory, "Example.dll");
-                ProcessStartInfo start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
-                    "\"" + dll + "\" " + args + " --data \"" + Path.Combine(DataDir, "link-" + Guid.NewGuid().ToString("N")) + "\"")
-                { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-                process = Process.Start(start);
-                process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
-                process.BeginOutputReadLine();
-                WaitFor("[Host] world started", 0);
-            }
-
-            internal int Count { get { lock (lines) return lines.Count; } }
-
-            private string Since(int from) { lock (lines) return string.Join("\n", lines.Skip(from)); }
-
-            internal void Send(params string[] input)
-            {
-                foreach (string line in input) process.StandardInput.WriteLine(line);
-                process.StandardInput.Flush();
-            }
-
-            /// <summary>The output printed since line FROM, once it holds TEXT (fails after SECONDS with that output).</summary>
-            internal string WaitFor(string text, int from, double seconds = 20)
-            {
-                Stopwatch clock = Stopwatch.StartNew();
-                while (!Since(from).Contains(text))
-                {
-                    Assert.True(clock.Elapsed.TotalSeconds < seconds && !process.HasExited, "no \"" + text + "\" in:\n" + Since(0));
-                    Thread.Sleep(50);
-                }
-                return Since(from);
-            }
-
-            /// <summary>Runs COMMAND again every half second until its output satisfies OK; returns the last output.</summary>
-            internal string Until(string command, Func<string, bool> ok, double seconds = 15)
-            {
-                Stopwatch clock = Stopwatch.StartNew();
-                while (true)
-                {
-                    int from = Count;
-                    Send(command, "!wait 0.5");
-                    string output = WaitFor("[Host] wait 0.5 s", from);
-                    if (ok(output) || clock.Elapsed.TotalSeconds > seconds) return output;
-                }
-            }
-
-            internal void Quit()
-            {
-                Send("!quit");
-                Assert.True(process.WaitForExit(15000), "did not quit:\n" + Since(0));
-            }
-
-            public void Dispose()
-            {
-                try { if (!process.HasExited) process.Kill(true); } catch (InvalidOperationException) { }
-                process.Dispose();
-            }
-        }
 
         private static readonly string[] WishWood = { "!hold LeftAlt", "!hold LeftShift", "!click 0 0", "!release LeftAlt", "!release LeftShift" };
 
         [Fact]
         public void DedicatedServerRelaysAWishlistToTheOtherClientAndWithdrawsItWhenItsOwnerLeaves()
         {
-            int port = FreePort();
-            using Game server = new Game("--server " + port);
-            using Game a = new Game("--connect " + port + " --name A");
-            using Game b = new Game("--connect " + port + " --name B");
+            int port = GameProcess.FreePort();
+            using GameProcess server = new GameProcess("--server " + port);
+            using GameProcess a = new GameProcess("--connect " + port + " --name A");
+            using GameProcess b = new GameProcess("--connect " + port + " --name B");
             a.WaitFor(WelcomeLine, 0);
             b.WaitFor(WelcomeLine, 0);
 
@@ -125,9 +51,9 @@ namespace ItemFavoriteFramework.Tests
         [Fact]
         public void ListenHostSeesItsClientsWishAndTheClientSeesTheHosts()
         {
-            int port = FreePort();
-            using Game host = new Game("--host " + port + " --name H");
-            using Game client = new Game("--connect " + port + " --name C");
+            int port = GameProcess.FreePort();
+            using GameProcess host = new GameProcess("--host " + port + " --name H");
+            using GameProcess client = new GameProcess("--connect " + port + " --name C");
             client.WaitFor(WelcomeLine, 0);
             host.WaitFor(WelcomeLine, 0);
 
@@ -209,7 +135,7 @@ namespace ItemFavoriteFramework.Tests
         {
             int max = LootConfig.MaxWishlistEntries.Value;
             GameHost.Quit();
-            int port = FreePort();
+            int port = GameProcess.FreePort();
             GameHost.Start(DataDir, Character, ZNet.Mode.ListenHost, port);
             try
             {
