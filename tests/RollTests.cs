@@ -114,6 +114,15 @@ namespace ItemFavoriteFramework.Tests
         }
 
         [Fact]
+        public void AutoPickupLeavesARollingDropAlone()
+        {
+            Start(1f, out ItemDrop drop);
+            Frames(10);
+            Assert.True(drop);
+            Assert.Equal("rolling", Phase(drop));
+        }
+
+        [Fact]
         public void WindowButtonVoteWinsAndTheWinnerLootsTheDrop()
         {
             string rollId = Start(10f, out ItemDrop drop);
