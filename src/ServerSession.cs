@@ -97,6 +97,7 @@ namespace ItemFavoriteFramework
             bool sharesWishlist = pkg.ReadBool();
             from.HasIff = true;
             from.ClaimedPid = claimedPid;
+            if (from.Pid != claimedPid) from.Pid = 0; // verified before its Hello as another character
             from.SharesWishlist = sharesWishlist;
             Verify(from);
             directoryDirty = true;

@@ -17,7 +17,6 @@ namespace ItemFavoriteFramework.Tests
     public class ServerLinkTests : WorldTest
     {
         private const string WelcomeLine = "The server runs ItemFavoriteFramework 1.0.0: loot rolls off, wishlist sharing on.";
-        private const string Prefix = "BralaDex.ItemFavoriteFramework.";
 
 
         private static readonly string[] WishWood = { "!hold LeftAlt", "!hold LeftShift", "!click 0 0", "!release LeftAlt", "!release LeftShift" };
@@ -65,71 +64,6 @@ namespace ItemFavoriteFramework.Tests
             host.Quit();
         }
 
-        /// <summary>A client written by hand in this process: frames of (method, arguments package holding one package), one
-        /// character ZDO, the mod's messages.</summary>
-        private sealed class RawPeer : IDisposable
-        {
-            private readonly TcpClient tcp = new TcpClient { NoDelay = true };
-            private readonly List<byte> inbox = new List<byte>();
-            internal readonly long Uid = 5000000 + Environment.TickCount % 1000000, Pid = 777;
-
-            internal RawPeer(int port)
-            {
-                tcp.Connect(IPAddress.Loopback, port);
-                ZDOID character = new ZDOID(Uid, 1);
-                Send("PeerInfo", Package(p => { p.Write(Uid); p.Write("Raw"); p.Write(0L); p.Write(character); }));
-                Send("ZDOData", Package(p =>
-                {
-                    p.Write(1); p.Write(character); p.Write(Uid); p.Write(0); p.Write(UnityEngine.Vector3.zero);
-                    p.Write(1); p.Write(ZDOVars.s_playerID); p.Write(Pid);
-                    p.Write(0); p.Write(0);
-                    p.Write(1); p.Write(ZDOVars.s_playerName); p.Write("Raw");
-                    p.Write(0); p.Write(0);
-                }));
-            }
-
-            internal static ZPackage Package(Action<ZPackage> write) { ZPackage p = new ZPackage(); write(p); return p; }
-
-            internal void Send(string method, ZPackage args)
-            {
-                ZPackage frame = Package(p => { p.Write(method); p.Write(Package(a => a.Write(args))); });
-                byte[] body = frame.GetArray();
-                tcp.GetStream().Write(BitConverter.GetBytes(body.Length).Concat(body).ToArray());
-                Thread.Sleep(20);
-            }
-
-            internal void Mod(string name, byte protocol, Action<ZPackage> write) =>
-                Send(Prefix + name, Package(p => { p.Write(protocol); write(p); }));
-
-            internal void Put(int revision, params string[] prefabs)
-            {
-                WishlistData data = new WishlistData { Revision = revision };
-                foreach (string prefab in prefabs) data.Entries.Add(new WishlistEntry { Id = data.Entries.Count + 1, Prefab = prefab });
-                Mod("WishlistPut", 1, p => { p.Write(true); p.Write(revision); p.Write(data.ToBytes()); });
-            }
-
-            /// <summary>The mod's messages of that name received so far (their arguments after the protocol byte).</summary>
-            internal List<ZPackage> Received(string name)
-            {
-                Thread.Sleep(20);
-                byte[] buffer = new byte[65536];
-                while (tcp.Available > 0) inbox.AddRange(buffer.Take(tcp.GetStream().Read(buffer, 0, buffer.Length)));
-                byte[] all = inbox.ToArray();
-                List<ZPackage> found = new List<ZPackage>();
-                for (int pos = 0, length; pos + 4 <= all.Length && pos + 4 + (length = BitConverter.ToInt32(all, pos)) <= all.Length; pos += 4 + length)
-                {
-                    ZPackage frame = new ZPackage(all.Skip(pos + 4).Take(length).ToArray());
-                    if (frame.ReadString() != Prefix + name) continue;
-                    ZPackage args = frame.ReadPackage().ReadPackage();
-                    args.ReadByte();
-                    found.Add(args);
-                }
-                return found;
-            }
-
-            public void Dispose() => tcp.Dispose();
-        }
-
         [Fact]
         public void ServerIgnoresAnotherProtocolAndRelaysAtMostEveryTwoSecondsCappedUntilSharingIsOff()
         {
@@ -147,7 +81,7 @@ namespace ItemFavoriteFramework.Tests
                 Assert.Single(BepInEx.Logging.ManualLogSource.Lines.Skip(logged), l => l.StartsWith("[Error") && l.Contains("speaks loot protocol 2"));
                 Assert.Empty(raw.Received("Welcome"));
 
-                raw.Mod("Hello", 1, p => { p.Write("1.0.0"); p.Write(raw.Pid); p.Write(true); });
+                raw.Hello(raw.Pid);
                 Frames(5);
                 ZPackage welcome = Assert.Single(raw.Received("Welcome"));
                 Assert.Equal("1.0.0", welcome.ReadString());
