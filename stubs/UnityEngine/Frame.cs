@@ -27,13 +27,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public class WaitForSecondsRealtime : WaitForSeconds
-    {
-        public WaitForSecondsRealtime(float seconds) : base(seconds) { }
-    }
-
-    public class WaitForEndOfFrame : YieldInstruction { }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
@@ -51,8 +44,6 @@ namespace UnityEngine
 
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly List<Delayed> delayed = new List<Delayed>();
-
-        public static int FrameCount => Time.frameCount;
 
         /// <summary>Raised at the end of every frame (the input stand-in clears this frame's key presses here).</summary>
         public static event Action EndOfFrame;
@@ -98,11 +89,6 @@ namespace UnityEngine
             return c;
         }
 
-        internal static void StopAll(MonoBehaviour owner)
-        {
-            foreach (Coroutine c in coroutines.Where(c => c.owner == (object)owner)) c.done = true;
-        }
-
         private static void Step(Coroutine c)
         {
             if (c.done) return;
@@ -125,7 +111,5 @@ namespace UnityEngine
 
         internal static void Schedule(float seconds, Action action, MonoBehaviour owner = null) =>
             delayed.Add(new Delayed { at = Time.time + seconds, action = action, owner = owner });
-
-        internal static void CancelScheduled(MonoBehaviour owner) => delayed.RemoveAll(d => d.owner == (object)owner);
     }
 }

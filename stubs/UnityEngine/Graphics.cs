@@ -26,9 +26,6 @@ namespace UnityEngine
         }
 
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
@@ -47,24 +44,14 @@ namespace UnityEngine
         }
     }
 
-    public class Font : Object { }
     public class Material : Object { }
     public class AssetBundle : Object { }
-    public class Canvas : Behaviour { }
-    public class CanvasRenderer : Component { }
 
     public class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-    }
-
-    public static class Application
-    {
-        public static bool isPlaying => true;
-        public static string version => "stand-in";
-        public static string persistentDataPath => System.IO.Path.GetTempPath();
     }
 
     public static class Debug

@@ -41,7 +41,6 @@ namespace UnityEngine
 
         public static void Destroy(Object o) { if (o != null) o.DestroyNow(); }
         public static void Destroy(Object o, float t) { if (o != null) Frame.Schedule(t, () => Destroy(o)); }
-        public static void DestroyImmediate(Object o) => Destroy(o);
         public static void DontDestroyOnLoad(Object o) { }
 
         internal virtual void DestroyNow() { destroyed = true; }
@@ -325,10 +324,7 @@ namespace UnityEngine
         internal bool started;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Frame.Start(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() => Frame.StopAll(this);
         public void Invoke(string methodName, float time) => Frame.Schedule(time, () => { if (this) Messages.Send(this, methodName); }, this);
-        public void CancelInvoke() => Frame.CancelScheduled(this);
     }
 
     /// <summary>Calls Unity's message methods (Awake, Update, ...) by name, at any access level.</summary>

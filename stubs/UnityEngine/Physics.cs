@@ -19,7 +19,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask mask) => mask.value;
         public static implicit operator LayerMask(int value) => new LayerMask { value = value };
         public static int NameToLayer(string name) => System.Array.IndexOf(names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
 
         public static int GetMask(params string[] layerNames)
         {
@@ -40,15 +39,8 @@ namespace UnityEngine
     }
 
     public class SphereCollider : Collider { public float radius { get; set; } = 0.5f; }
-    public class BoxCollider : Collider { public Vector3 size { get; set; } = Vector3.one; }
 
-    public class Rigidbody : Component
-    {
-        public Vector3 velocity { get; set; }
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
-    }
+    public class Rigidbody : Component { }
 
     public static class Physics
     {

@@ -21,22 +21,13 @@ namespace UnityEngine.UI
         public Sprite sprite { get; set; }
         public bool preserveAspect { get; set; }
         public Type type { get; set; }
-        public float fillAmount { get; set; } = 1f;
     }
-
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
 
     public class Text : MaskableGraphic
     {
         public string text { get; set; } = "";
         public int fontSize { get; set; } = 14;
         public TextAnchor alignment { get; set; }
-        public Font font { get; set; }
-        public FontStyle fontStyle { get; set; }
-        public HorizontalWrapMode horizontalOverflow { get; set; }
-        public VerticalWrapMode verticalOverflow { get; set; }
-        public bool resizeTextForBestFit { get; set; }
         public bool supportRichText { get; set; } = true;
     }
 
@@ -85,7 +76,6 @@ namespace UnityEngine.UI
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public Graphic placeholder { get; set; }
         public Text textComponent { get; set; }
-        public int characterLimit { get; set; }
 
         public string text
         {
@@ -93,7 +83,6 @@ namespace UnityEngine.UI
             set
             {
                 string next = value ?? "";
-                if (characterLimit > 0 && next.Length > characterLimit) next = next.Substring(0, characterLimit);
                 if (this.value == next) return;
                 this.value = next;
                 if (textComponent != null) textComponent.text = next;
@@ -102,13 +91,5 @@ namespace UnityEngine.UI
         }
 
         public bool isFocused => EventSystem.current.currentSelectedGameObject == gameObject;
-        public void ActivateInputField() => Select();
-
-        public void DeactivateInputField()
-        {
-            if (!isFocused) return;
-            EventSystem.current.SetSelectedGameObject(null);
-            onEndEdit.Invoke(value);
-        }
     }
 }
