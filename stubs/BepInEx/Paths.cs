@@ -9,7 +9,6 @@ namespace BepInEx
 
         public static string BepInExRootPath => Path.Combine(dataFolder, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
         /// <summary>Stand-in helper: puts BepInEx's folders under dir and creates BepInEx/config.</summary>
         public static void SetDataFolder(string dir)

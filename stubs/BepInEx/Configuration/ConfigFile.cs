@@ -29,17 +29,6 @@ namespace BepInEx.Configuration
             if (saveOnInit) Save();
         }
 
-        public ICollection<ConfigDefinition> Keys => order.ToList();
-        public ConfigEntryBase this[ConfigDefinition key] => entries[key];
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-        {
-            ConfigEntryBase found;
-            entries.TryGetValue(new ConfigDefinition(section, key), out found);
-            entry = found as ConfigEntry<T>;
-            return entry != null;
-        }
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             return Bind(section, key, defaultValue, new ConfigDescription(description));

@@ -80,7 +80,6 @@ public class ZDO
     }
 
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner != 0L && m_owner == ZDOMan.GetSessionID();
 
     public void SetOwner(long uid)

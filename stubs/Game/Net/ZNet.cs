@@ -77,13 +77,10 @@ public class ZNet : MonoBehaviour
         return net;
     }
 
-    public Mode GetMode() => m_mode;
-    public int GetPort() => m_port;
     public bool IsServer() => m_mode != Mode.Client;
     public bool IsDedicated() => m_mode == Mode.Dedicated;
     public long GetUID() => ZDOMan.GetSessionID();
     public string GetPlayerName() => m_playerName;
-    public ZDOID GetCharacterID() => m_characterID;
 
     public void SetCharacterID(ZDOID id)
     {

@@ -34,7 +34,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject FindInstance(ZDO zdo) => zdo == null ? null : FindInstance(zdo.m_uid);
 
-    public int GetInstanceCount() => m_instances.Count;
 
     /// <summary>Destroys the object and its ZDO (on every peer).</summary>
     public void Destroy(GameObject go)

@@ -126,7 +126,6 @@ public class ZPackage
     public byte[] GetArray() => m_stream.ToArray();
     public string GetBase64() => Convert.ToBase64String(GetArray());
     public int Size() => (int)m_stream.Length;
-    public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
 
     // Writes one RPC argument with the overload of its runtime type.

@@ -25,7 +25,6 @@ public class ZRpc
         m_socket.ReceiveBufferSize = 4 << 20;
     }
 
-    public bool IsConnected() => m_connected;
 
     public void Register<T>(string name, Action<ZRpc, T> handler)
     {
