@@ -66,6 +66,11 @@ namespace ItemFavoriteFramework.Tests
                 Assert.Equal("server runs ItemFavoriteFramework 1.0.0", ClientSession.Status);
                 Assert.StartsWith("{\"iff\":true,\"protocol\":1,\"version\":\"1.0.0\",\"rolls\":false,\"wishlists\":true,\"rollSeconds\":30,", API.GetServerFeaturesJson());
 
+                // A changed server setting, edited in the server's file while it runs, reaches this client in a new Welcome.
+                string cfg = System.IO.Path.Combine(server.Data, "BepInEx", "config", ItemFavoriteFramework.PluginGUID + ".cfg");
+                System.IO.File.WriteAllText(cfg, System.IO.File.ReadAllText(cfg).Replace("EnableLootRolls = false", "EnableLootRolls = true"));
+                Wait(() => ClientSession.RollsEnabled, "the new Welcome", 20);
+
                 a.Send(WishWood);
                 Wait(() => API.GetWantedByJson(Item("Wood")).Contains("\"name\":\"A\""), "A's wish");
                 long pidOfA = ClientSession.PidOfName("A");

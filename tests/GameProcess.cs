@@ -23,13 +23,14 @@ namespace ItemFavoriteFramework.Tests
         }
 
         private readonly Process process;
+        internal readonly string Data = Path.Combine(WorldTest.DataDir, "link-" + Guid.NewGuid().ToString("N"));
         private readonly List<string> lines = new List<string>();
 
         internal GameProcess(string args)
         {
             string dll = Path.Combine(AppContext.BaseDirectory, "Example.dll");
             ProcessStartInfo start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
-                "\"" + dll + "\" " + args + " --data \"" + Path.Combine(WorldTest.DataDir, "link-" + Guid.NewGuid().ToString("N")) + "\"")
+                "\"" + dll + "\" " + args + " --data \"" + Data + "\"")
             { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
             process = Process.Start(start);
             process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
