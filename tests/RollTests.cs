@@ -123,6 +123,18 @@ namespace ItemFavoriteFramework.Tests
         }
 
         [Fact]
+        public void AWinnerWithAFullBagIsToldAndTheDropStaysReserved()
+        {
+            while (Bag.AddItem(Sword.Clone())) { }
+            string rollId = Start(1f, out ItemDrop drop);
+            Assert.True(API.SubmitRollVote(rollId, API.RollNeed));
+            Frames(2, 0.5f);
+            Assert.Equal("Center: Your inventory is full; Iron sword stays reserved for you.", LastMessage);
+            Assert.True(drop);
+            Assert.Equal("reserved", Phase(drop));
+        }
+
+        [Fact]
         public void WindowButtonVoteWinsAndTheWinnerLootsTheDrop()
         {
             string rollId = Start(10f, out ItemDrop drop);
