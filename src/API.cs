@@ -380,9 +380,14 @@ namespace ItemFavoriteFramework
             if (!IsRollingAvailable()) { rollId = ""; error = ZNet.instance == null ? "notInWorld" : "disabled"; return false; }
 
             // The whole stack is dropped at the given position. If StartRoll then fails, the
-            // spawned drop is destroyed through ZNetScene, and error keeps what StartRoll wrote.
+            // spawned drop is destroyed through ZNetScene, and error keeps what StartRoll wrote;
+            // on a client, RollClient.OnAck destroys it when the server refuses the roll.
             ItemDrop drop = ItemDrop.DropItem(item, item.m_stack, position, Quaternion.identity);
-            if (StartRoll(drop, playerIdsJson, optionsJson, ref rollId, ref error)) { return true; }
+            if (StartRoll(drop, playerIdsJson, optionsJson, ref rollId, ref error))
+            {
+                if (!ZNet.instance.IsServer()) { RollClient.Spawned.Add(rollId); }
+                return true;
+            }
             if (drop != null && ZNetScene.instance != null) { ZNetScene.instance.Destroy(drop.gameObject); }
             return false;
         }

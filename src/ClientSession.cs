@@ -137,6 +137,8 @@ namespace ItemFavoriteFramework
             ServerVersion = "";
             Features = 0;
             VerifiedPid = 0;
+            RollSeconds = 30; ReserveSeconds = 300f; MaxRollMembers = 10;
+            MaxRequesterDistance = 100f; StartGraceSeconds = 10f; MaxWishlistEntries = 100;
         }
     }
 }

@@ -52,6 +52,12 @@ internal static class RollClient
     private static readonly Dictionary<ZDOID, float> won = new();
     private static int nextRequestNo = 1;
 
+    /// <summary>
+    /// Rolls whose drop <see cref="API.StartRollForItem"/> spawned, waiting for the server's answer;
+    /// a refused one's drop is removed again.
+    /// </summary>
+    internal static readonly HashSet<string> Spawned = new();
+
     internal static IReadOnlyList<ClientRoll> Open => open;
 
     /// <summary>
@@ -121,11 +127,14 @@ internal static class RollClient
         bool accepted = pkg.ReadBool();
         string reason = pkg.ReadString();
         string id = RollIds.Format(drop, nonce);
+        bool spawned = Spawned.Remove(id);
 
         if (accepted) RollEvents.RaiseAccepted(id, "client");
         else
         {
             Logger.LogDebug("The server refused roll " + id + ": " + reason + ".");
+            GameObject go = spawned && ZNetScene.instance != null ? ZNetScene.instance.FindInstance(drop) : null;
+            if (go != null) ZNetScene.instance.Destroy(go);
             RollEvents.RaiseRefused(id, reason, "client");
         }
     }
@@ -508,6 +517,7 @@ internal static class RollClient
     {
         open.Clear();
         won.Clear();
+        Spawned.Clear();
         Revision++;
     }
 }

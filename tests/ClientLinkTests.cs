@@ -12,7 +12,7 @@ using Xunit;
 namespace ItemFavoriteFramework.Tests
 {
     /// <summary>
-    /// The server link and wishlist sharing as a client sees them (jobs 21, 22, 28): this process is the client, against an
+    /// The server link and wishlist sharing as a client sees them (jobs 21, 22, 23, 28): this process is the client, against an
     /// example server with another example client, or against a raw server; and the server's identity rules against raw peers.
     /// </summary>
     public class ClientLinkTests : WorldTest
@@ -68,8 +68,9 @@ namespace ItemFavoriteFramework.Tests
 
                 // A changed server setting, edited in the server's file while it runs, reaches this client in a new Welcome.
                 string cfg = System.IO.Path.Combine(server.Data, "BepInEx", "config", ItemFavoriteFramework.PluginGUID + ".cfg");
-                System.IO.File.WriteAllText(cfg, System.IO.File.ReadAllText(cfg).Replace("EnableLootRolls = false", "EnableLootRolls = true"));
+                System.IO.File.WriteAllText(cfg, System.IO.File.ReadAllText(cfg).Replace("EnableLootRolls = false", "EnableLootRolls = true").Replace("RollSeconds = 30", "RollSeconds = 17"));
                 Wait(() => ClientSession.RollsEnabled, "the new Welcome", 20);
+                Assert.Contains("\"rollSeconds\":17,", API.GetServerFeaturesJson());
 
                 a.Send(WishWood);
                 Wait(() => API.GetWantedByJson(Item("Wood")).Contains("\"name\":\"A\""), "A's wish");
@@ -92,6 +93,7 @@ namespace ItemFavoriteFramework.Tests
                 Assert.False(ClientSession.Welcomed);
                 Assert.Equal(0, WishlistRoster.Count);
                 Assert.Equal("[]", API.GetConnectedPlayersJson());
+                Assert.EndsWith("\"rollSeconds\":30,\"reserveSeconds\":300,\"maxMembers\":10}", API.GetServerFeaturesJson());
 
                 // The next world hears it all again; then A leaves: the directory comes again without A, and A's list is gone.
                 Thread.Sleep(500);
@@ -151,6 +153,28 @@ namespace ItemFavoriteFramework.Tests
                 Assert.Equal("server runs ItemFavoriteFramework 1.2.0", ClientSession.Status);
                 Assert.Equal("{\"iff\":true,\"protocol\":1,\"version\":\"1.2.0\",\"rolls\":true,\"wishlists\":true,\"rollSeconds\":45,\"reserveSeconds\":120,\"maxMembers\":4}",
                     API.GetServerFeaturesJson());
+
+                // The server refuses the first two rolls and accepts the third: only the drop StartRollForItem spawned for a refused roll goes.
+                string rollId = "", error = "", me = "[\"" + Me.GetPlayerID() + "\"]";
+                ItemDrop own = GameHost.SpawnItem("Wood", 5, 3f);
+                int drops = ItemDrop.s_instances.Count;
+                Assert.True(API.StartRollForItem(Item("Wood"), Me.transform.position, me, "{}", ref rollId, ref error), error);
+                Assert.True(API.StartRoll(own, me, "{}", ref rollId, ref error), error);
+                Assert.True(API.StartRollForItem(Item("Stone"), Me.transform.position, me, "{}", ref rollId, ref error), error);
+                Frames(3);
+                int answered = 0;
+                foreach (ZPackage start in server.Received("RollStart"))
+                {
+                    int requestNo = start.ReadInt();
+                    ZDOID drop = start.ReadZDOID();
+                    long nonce = start.ReadLong();
+                    bool accept = ++answered == 3;
+                    server.Mod("RollAck", 1, p => { p.Write(requestNo); p.Write(drop); p.Write(nonce); p.Write(accept); p.Write(accept ? "" : "tooFar"); });
+                }
+                Frames(3);
+                Assert.Equal(3, answered);
+                Assert.Equal(drops + 1, ItemDrop.s_instances.Count);
+                Assert.True(own);
             }
             finally
             {
