@@ -94,6 +94,12 @@ namespace ItemFavoriteFramework.Tests
                 Assert.True(Marks.IsItemTrashFlagged(knife));
                 Assert.Equal(MarkStore.TrashValue, knife.m_customData[MarkStore.ItemKey]);
 
+                // The pointer rests on one slot: a middle-click in the chest after one in the bag changes the chest's item alone.
+                ItemDrop.ItemData chestKnife = Item("KnifeFlint", GameHost.OpenChest().GetInventory());
+                Click(chestKnife, InputButton.Middle, Alt);
+                Assert.True(Marks.IsItemTrashFlagged(chestKnife));
+                Assert.True(Marks.IsItemTrashFlagged(knife));
+
                 Click(resin, InputButton.Middle);
                 Assert.False(Marks.IsItemTrashFlagged(resin));
 

@@ -16,6 +16,7 @@ public class InventoryGrid : MonoBehaviour
     public List<InventoryElement> m_elements = new List<InventoryElement>();
 
     private InventoryElement m_hovered;
+    private static InventoryElement s_pointerOn;
 
     public Inventory GetInventory() => m_inventory;
 
@@ -115,12 +116,13 @@ public class InventoryGrid : MonoBehaviour
         InventoryGui.instance.OnRightClickItem(this, item);
     }
 
-    /// <summary>Host: the pointer rests on the slot (or on none for a position outside the grid).</summary>
+    /// <summary>Host: the pointer rests on the slot (or on none for a position outside the grid), and leaves the slot of any grid it was on.</summary>
     public void Hover(int x, int y)
     {
         InventoryElement element = GetElement(x, y);
-        if (m_hovered != null && m_hovered != element) m_hovered.GetComponent<UIInputHandler>().OnPointerExit(new PointerEventData());
+        if (s_pointerOn != null && s_pointerOn != element) s_pointerOn.GetComponent<UIInputHandler>().OnPointerExit(new PointerEventData());
         if (element != null) element.GetComponent<UIInputHandler>().OnPointerEnter(new PointerEventData());
+        s_pointerOn = element;
     }
 
     /// <summary>Host: a mouse button goes down on the slot. The middle button is seen through ZInput (Mouse2) at the next update.</summary>
