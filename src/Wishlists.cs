@@ -293,6 +293,13 @@ namespace ItemFavoriteFramework
             if (!WishlistStore.TryGet(out data)) { return WishResult.NotReady; }
             if (WishlistStore.ReadOnly) { return WishResult.ReadOnly; }
 
+            // The same limits as Add: the saved list is read back under them.
+            if (edited.Criteria.Count > 4) { return WishResult.InvalidItem; }
+            foreach (WishlistCriterion c in edited.Criteria)
+            {
+                if (string.IsNullOrEmpty(c.Provider) || c.Provider.Length > 64 || (c.Json ?? "").Length > 1024) { return WishResult.InvalidItem; }
+            }
+
             int index = data.Entries.FindIndex(e => e.Id == edited.Id);
             if (index < 0) { return WishResult.InvalidItem; }
 

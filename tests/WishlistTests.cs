@@ -253,6 +253,11 @@ namespace ItemFavoriteFramework.Tests
             Assert.Equal("sharp", Control<InputField>("Input Note").text);
             Assert.True(Control<Toggle>("Toggle Magic").isOn);
             Assert.Equal("Boar", Find("Pick Source", Editor).GetComponentInChildren<Text>().text);
+            // A condition longer than a saved list holds is refused; the entry stays as it was.
+            Control<InputField>("Input Note").text = new string('a', 1100);
+            Press("Button Save");
+            Assert.Contains("<color=#F87171>InvalidItem</color>", Texts(Editor));
+            Assert.Equal(sword.Criteria[0].Json, Entries.Single().Criteria[0].Json);
             Control<InputField>("Input Note").text = "blunt";
             Press("Button Remove Tags 1");
             Press("Button Cancel");
