@@ -29,8 +29,8 @@ namespace ItemFavoriteFramework
         public const string MarkIdTrash = "trash";
 
         public static int GetApiVersion() { return ApiVersion; }
-        public static string GetPluginVersion() { return "1.0.0"; }
-        public static string GetPluginId() { return "BralaDex.ItemFavoriteFramework"; }
+        public static string GetPluginVersion() { return ItemFavoriteFramework.PluginVersion; }
+        public static string GetPluginId() { return ItemFavoriteFramework.PluginGUID; }
 
         // ----- capability discovery -------------------------------------------------------------
 
@@ -262,18 +262,17 @@ namespace ItemFavoriteFramework
             bool rolls = server ? LootConfig.EnableLootRolls.Value : ClientSession.RollsEnabled;
             bool wishlists = server ? LootConfig.EnableWishlistSharing.Value : ClientSession.WishlistsEnabled;
             // "iff" is true on the server itself or on a client the server has welcomed.
-            // reserveSeconds converts minutes, so 2.5 minutes gives 150. rollSeconds and
-            // maxMembers are cut to whole numbers by the long casts.
+            // reserveSeconds converts minutes, so 2.5 minutes gives 150.
             return new JsonBuilder()
                 .BeginObject()
                 .Bool("iff", server || ClientSession.Welcomed)
-                .Num("protocol", 1L)
-                .Str("version", server ? "1.0.0" : ClientSession.ServerVersion)
+                .Num("protocol", IffNet.Protocol)
+                .Str("version", server ? ItemFavoriteFramework.PluginVersion : ClientSession.ServerVersion)
                 .Bool("rolls", rolls)
                 .Bool("wishlists", wishlists)
-                .Num("rollSeconds", (long)(server ? LootConfig.RollSeconds.Value : ClientSession.RollSeconds))
+                .Num("rollSeconds", server ? LootConfig.RollSeconds.Value : ClientSession.RollSeconds)
                 .Num("reserveSeconds", server ? LootConfig.ReserveMinutes.Value * 60f : ClientSession.ReserveSeconds)
-                .Num("maxMembers", (long)(server ? LootConfig.MaxRollMembers.Value : ClientSession.MaxRollMembers))
+                .Num("maxMembers", server ? LootConfig.MaxRollMembers.Value : ClientSession.MaxRollMembers)
                 .EndObject().ToString();
         }
 

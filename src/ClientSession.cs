@@ -55,7 +55,7 @@ namespace ItemFavoriteFramework
             if (player == null || player.GetPlayerID() == 0) return;           // no character yet, or the rare all-0 ID
             if (!ZNet.instance.IsServer() && ZNet.instance.GetServerRPC() == null) return;
             var pkg = IffNet.NewPackage();
-            pkg.Write("1.0.0");
+            pkg.Write(ItemFavoriteFramework.PluginVersion);
             pkg.Write(player.GetPlayerID());
             // Whether this client's ShareWishlist setting is on.
             pkg.Write(LootConfig.ShareWishlist.Value);

@@ -112,7 +112,7 @@ internal static class RollClient
         w.Write(members.Count);
         foreach (long m in members) w.Write(m);
         w.Write(optionsJson ?? "");
-        IffNet.ToServer("BralaDex.ItemFavoriteFramework.RollStart", w);
+        IffNet.ToServer(IffNet.RollStart, w);
         return true;
     }
 
@@ -270,7 +270,7 @@ internal static class RollClient
         w.Write(roll.Drop);
         w.Write(roll.Nonce);
         w.Write((byte)choice);
-        IffNet.ToServer("BralaDex.ItemFavoriteFramework.RollVote", w);
+        IffNet.ToServer(IffNet.RollVote, w);
         return true;
     }
 

@@ -287,7 +287,7 @@ namespace ItemFavoriteFramework
             pkg.Write(requester);
             pkg.Write(roll.Members.Count);
             foreach (long pid in roll.Members) pkg.Write(pid);
-            IffNet.ToPeers(MemberPeers(roll), "BralaDex.ItemFavoriteFramework.RollPrompt", pkg);
+            IffNet.ToPeers(MemberPeers(roll), IffNet.RollPrompt, pkg);
         }
 
         private static void Fail(ServerRoll roll, string reason)
@@ -329,7 +329,7 @@ namespace ItemFavoriteFramework
             pkg.Write(nonce);
             pkg.Write(accepted);
             pkg.Write(reason ?? "");
-            IffNet.ToPeer(to, "BralaDex.ItemFavoriteFramework.RollAck", pkg);
+            IffNet.ToPeer(to, IffNet.RollAck, pkg);
         }
 
         // --- voting --------------------------------------------------------
@@ -360,7 +360,7 @@ namespace ItemFavoriteFramework
             pkg.Write(pid);
             pkg.Write(roll.Votes.Count);
             pkg.Write(roll.Members.Count);
-            IffNet.ToPeers(MemberPeers(roll), "BralaDex.ItemFavoriteFramework.RollProgress", pkg);
+            IffNet.ToPeers(MemberPeers(roll), IffNet.RollProgress, pkg);
             RollEvents.RaiseVote(roll.RollId, pid, roll.Votes.Count, roll.Members.Count, "server");
 
             if (roll.Votes.Count >= roll.Members.Count) Finish(roll);
@@ -419,7 +419,7 @@ namespace ItemFavoriteFramework
             List<ServerPeer> recipients = MemberPeers(roll);
             if (roll.Requester != null && roll.Requester.HasIff && !recipients.Contains(roll.Requester))
                 recipients.Add(roll.Requester);
-            IffNet.ToPeers(recipients, "BralaDex.ItemFavoriteFramework.RollResult", pkg);
+            IffNet.ToPeers(recipients, IffNet.RollResult, pkg);
 
             RollEvents.RaiseResult(roll.RollId, "server", roll.Outcome, roll.WinnerPid, roll.WinnerName,
                 roll.Phase == ServerRollPhase.Reserved ? roll.ReserveSeconds : 0f,
@@ -546,7 +546,7 @@ namespace ItemFavoriteFramework
             pkg.Write(roll.Label ?? "");
             pkg.Write(who);
             pkg.Write(roll.WinnerName ?? "");
-            IffNet.ToPeers(MemberPeers(roll), "BralaDex.ItemFavoriteFramework.RollNotice", pkg);
+            IffNet.ToPeers(MemberPeers(roll), IffNet.RollNotice, pkg);
         }
 
         // --- lock state ----------------------------------------------------
@@ -608,7 +608,7 @@ namespace ItemFavoriteFramework
             pkg.Write(false); // not a snapshot
             pkg.Write(1);
             WriteLock(pkg, roll);
-            IffNet.ToPeers(new List<ServerPeer>(ServerSession.IffPeers), "BralaDex.ItemFavoriteFramework.Locks", pkg);
+            IffNet.ToPeers(new List<ServerPeer>(ServerSession.IffPeers), IffNet.Locks, pkg);
             RollEvents.RaiseLock(roll.Drop, roll.Nonce, PhaseOf(roll), roll.WinnerPid, SecondsLeft(roll), "server");
         }
 
@@ -619,7 +619,7 @@ namespace ItemFavoriteFramework
             pkg.Write(true);
             pkg.Write(rolls.Count);
             foreach (ServerRoll roll in rolls.Values) WriteLock(pkg, roll);
-            IffNet.ToPeer(peer, "BralaDex.ItemFavoriteFramework.Locks", pkg);
+            IffNet.ToPeer(peer, IffNet.Locks, pkg);
         }
 
         internal static void Reset()

@@ -105,7 +105,7 @@ namespace ItemFavoriteFramework
             Logger.LogDebug($"{from.Name} ({from.Uid}) runs ItemFavoriteFramework {version}.");
 
             SendWelcome(from);
-            IffNet.ToPeer(from, "BralaDex.ItemFavoriteFramework.Directory", BuildDirectory());
+            IffNet.ToPeer(from, IffNet.Directory, BuildDirectory());
             WishlistServer.SendAllTo(from);
             RollServer.SendSnapshotTo(from);
         }
@@ -116,7 +116,7 @@ namespace ItemFavoriteFramework
         private static void SendWelcome(ServerPeer to)
         {
             var pkg = IffNet.NewPackage();
-            pkg.Write("1.0.0");
+            pkg.Write(ItemFavoriteFramework.PluginVersion);
             byte features = 0;
             if (LootConfig.EnableLootRolls.Value) features |= FeatureRolls;
             if (LootConfig.EnableWishlistSharing.Value) features |= FeatureWishlists;
@@ -128,7 +128,7 @@ namespace ItemFavoriteFramework
             pkg.Write(StartGraceSeconds);
             pkg.Write(LootConfig.MaxWishlistEntries.Value);
             pkg.Write(to.Pid);
-            IffNet.ToPeer(to, "BralaDex.ItemFavoriteFramework.Welcome", pkg);
+            IffNet.ToPeer(to, IffNet.Welcome, pkg);
         }
 
         // The character behind an RPC must be the character the peer advertised, and one
@@ -226,7 +226,7 @@ namespace ItemFavoriteFramework
             if (directoryDirty)
             {
                 directoryDirty = false;
-                IffNet.ToPeers(IffPeers.ToList(), "BralaDex.ItemFavoriteFramework.Directory", BuildDirectory());
+                IffNet.ToPeers(IffPeers.ToList(), IffNet.Directory, BuildDirectory());
             }
         }
 

@@ -44,7 +44,7 @@ namespace ItemFavoriteFramework
             pkg.Write(share);
             pkg.Write(data.Revision);
             pkg.Write(share ? data.ToBytes() : new byte[0]);
-            IffNet.ToServer("BralaDex.ItemFavoriteFramework.WishlistPut", pkg);
+            IffNet.ToServer(IffNet.WishlistPut, pkg);
 
             sentRevision = WishlistStore.LocalRevision;
             sentShare = share;
@@ -139,7 +139,7 @@ namespace ItemFavoriteFramework
 
             ZPackage pkg = Build(peer.Pid, stored);
             IffNet.ToPeers(System.Linq.Enumerable.Where(ServerSession.IffPeers, p => !ReferenceEquals(p, peer)).ToList(),
-                "BralaDex.ItemFavoriteFramework.WishlistOf", pkg);
+                IffNet.WishlistOf, pkg);
         }
 
         private static void RemoveAndAnnounce(long pid, ServerPeer except)
@@ -148,7 +148,7 @@ namespace ItemFavoriteFramework
 
             ZPackage pkg = Build(pid, new Stored { Name = "", Revision = 0, Bytes = new byte[0] });
             IffNet.ToPeers(System.Linq.Enumerable.Where(ServerSession.IffPeers, p => !ReferenceEquals(p, except)).ToList(),
-                "BralaDex.ItemFavoriteFramework.WishlistOf", pkg);
+                IffNet.WishlistOf, pkg);
         }
 
         private static ZPackage Build(long pid, Stored stored)
@@ -166,7 +166,7 @@ namespace ItemFavoriteFramework
             foreach (System.Collections.Generic.KeyValuePair<long, Stored> kv in roster)
             {
                 if (kv.Key == peer.Pid) { continue; }
-                IffNet.ToPeer(peer, "BralaDex.ItemFavoriteFramework.WishlistOf", Build(kv.Key, kv.Value));
+                IffNet.ToPeer(peer, IffNet.WishlistOf, Build(kv.Key, kv.Value));
             }
         }
 
