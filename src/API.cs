@@ -433,7 +433,7 @@ namespace ItemFavoriteFramework
         {
             // Values outside 1..3 are rejected before the byte cast, so 0 or 4 returns false
             // without reaching RollClient.
-            if (choice < 1 || choice > 3) { return false; }
+            if (choice < RollPass || choice > RollNeed) { return false; }
             return RollClient.Vote(rollId, (RollChoice)(byte)choice);
         }
 

@@ -20,8 +20,8 @@ namespace ItemFavoriteFramework
         internal static float StartGraceSeconds { get; private set; } = 10f;
         internal static int MaxWishlistEntries { get; private set; } = 100;
         // Feature bits in the Welcome: 1 loot rolls, 2 wishlist sharing.
-        internal static bool RollsEnabled => Welcomed && (Features & 1) != 0;
-        internal static bool WishlistsEnabled => Welcomed && (Features & 2) != 0;
+        internal static bool RollsEnabled => Welcomed && (Features & ServerSession.FeatureRolls) != 0;
+        internal static bool WishlistsEnabled => Welcomed && (Features & ServerSession.FeatureWishlists) != 0;
 
         static readonly Dictionary<long, DirEntry> byPid = new();
         static readonly Dictionary<long, DirEntry> byUid = new();

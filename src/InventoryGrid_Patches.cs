@@ -15,7 +15,7 @@ namespace ItemFavoriteFramework
             if (pos.x < 0) return true;
 
             // Modded clicks win outright.
-            if (ItemClickHandlers.Handle(__instance, pos, 0)) return false;
+            if (ItemClickHandlers.Handle(__instance, pos, ItemClickHandlers.Left)) return false;
 
             if (!FavoritingInput.CanHandleClick()) return true;
             return !FavoritingInput.HandleItemClick(__instance, pos, FavoritingInput.IsTrashChordHeld());
@@ -29,7 +29,7 @@ namespace ItemFavoriteFramework
             if (pos.x < 0) return true;
 
             // Modded clicks win outright.
-            if (ItemClickHandlers.Handle(__instance, pos, 1)) return false;
+            if (ItemClickHandlers.Handle(__instance, pos, ItemClickHandlers.Right)) return false;
 
             if (!FavoritingInput.CanHandleClick()) return true;
             return !FavoritingInput.HandleSlotClick(__instance, pos);
@@ -326,19 +326,19 @@ namespace ItemFavoriteFramework
             if (crafting || appending) return;
             if (!ValConfig.DisplayTooltipHint.Value) return;
 
-            int mark = Marks.GetMarks(item);
+            int flags = Marks.GetMarks(item);
             var custom = CustomMarks.First(item);
-            if (mark == 0 && custom == null) return;
+            if (flags == 0 && custom == null) return;
 
             builder.Clear();
             builder.Append(__result);
             builder.Append('\n');
 
-            if ((mark & 1) != 0) // favorited item
+            if ((flags & Marks.FlagItemFavorite) != 0)
                 AppendLine(ValConfig.BorderColorFavoritedItem.Value, "$iff_tooltip_favorited");
-            if ((mark & 2) != 0) // favorited slot
+            if ((flags & Marks.FlagSlotFavorite) != 0)
                 AppendLine(ValConfig.BorderColorFavoritedSlot.Value, "$iff_tooltip_favorited_slot");
-            if ((mark & 4) != 0) // trash flagged
+            if ((flags & Marks.FlagTrash) != 0)
                 AppendLine(Color.Lerp(ValConfig.BorderColorTrashFlaggedItem.Value, Color.white, 0.4f), "$iff_tooltip_trash");
 
             if (custom != null)

@@ -118,7 +118,7 @@ namespace ItemFavoriteFramework
                 if (!removedName) return MarkResult.Unchanged;
             }
             MarkStore.Commit();
-            MarkEvents.Raise(item, "favorite", favorited);
+            MarkEvents.Raise(item, MarkEvents.Favorite, favorited);
             return MarkResult.Ok;
         }
 
@@ -149,7 +149,7 @@ namespace ItemFavoriteFramework
                 if (!changed) return MarkResult.Unchanged;
             }
             MarkStore.Commit();
-            MarkEvents.Raise(item, "trash", trash);
+            MarkEvents.Raise(item, MarkEvents.Trash, trash);
             return MarkResult.Ok;
         }
 

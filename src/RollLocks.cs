@@ -74,7 +74,7 @@ namespace ItemFavoriteFramework {
             LockPhase phase;
             long winner;
             if (ZNet.instance != null && ZNet.instance.IsServer()) {
-                if (!RollServer.TryGetLock(zdo.m_uid, nonce, out phase, out winner)) return Unknown(zdo, 10f);
+                if (!RollServer.TryGetLock(zdo.m_uid, nonce, out phase, out winner)) return Unknown(zdo, ServerSession.StartGraceSeconds);
             } else {
                 if (!entries.TryGetValue(zdo.m_uid, out Entry e) || e.Nonce != nonce) return Unknown(zdo, ClientSession.StartGraceSeconds);
                 if (e.Phase != LockPhase.Free && Time.realtimeSinceStartup > e.ExpiresAt) return LockState.Free;

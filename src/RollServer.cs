@@ -310,7 +310,7 @@ namespace ItemFavoriteFramework
                 Drop = drop,
                 Nonce = nonce,
                 Phase = ServerRollPhase.Free,
-                Deadline = Now + 10f + 1f,
+                Deadline = Now + ServerSession.StartGraceSeconds + 1f,
             };
             ServerRoll existing;
             if (!rolls.TryGetValue(drop, out existing) || existing.Phase == ServerRollPhase.Free || existing.Nonce == nonce)
@@ -383,7 +383,7 @@ namespace ItemFavoriteFramework
             else
             {
                 roll.Phase = ServerRollPhase.Free;
-                roll.Deadline = Now + 10f + 1f;
+                roll.Deadline = Now + ServerSession.StartGraceSeconds + 1f;
             }
 
             // The result goes to the members AND the requester (who may have
@@ -467,7 +467,7 @@ namespace ItemFavoriteFramework
                         if (now >= roll.Deadline)
                         {
                             roll.Phase = ServerRollPhase.Free;
-                            roll.Deadline = now + 10f + 1f;
+                            roll.Deadline = now + ServerSession.StartGraceSeconds + 1f;
                             BroadcastLock(roll);
                         }
                         break;

@@ -603,9 +603,9 @@ internal static class WishlistPanel
             if (!renderedProviders.Contains(existing.Provider)) criteria.Add(existing);
         }
 
-        if (criteria.Count > 4)
+        if (criteria.Count > WishlistData.MaxCriteria)
         {
-            criteria = criteria.Take(4).ToList();
+            criteria = criteria.Take(WishlistData.MaxCriteria).ToList();
         }
 
         WishResult result;
@@ -708,7 +708,7 @@ internal static class WishlistPanel
             sharing = ConfigUI.L("$iff_wishlist_sharing_off", "not shared (ShareWishlist is off)");
         }
 
-        status.text = $"{count} / {500} · {sharing}";
+        status.text = $"{count} / {WishlistData.MaxEntries} · {sharing}";
     }
 
     /// <summary>A multi list's labels plus the field needed to translate them to stored values.</summary>

@@ -226,7 +226,7 @@ namespace ItemFavoriteFramework
             List<WishlistCriterion> criteria = new List<WishlistCriterion>();
             foreach (WishlistProvider provider in WishlistProviders.All)
             {
-                if (criteria.Count >= 4) { break; }
+                if (criteria.Count >= WishlistData.MaxCriteria) { break; }
 
                 string json = WishlistProviders.Suggest(provider, item);
                 if (!string.IsNullOrEmpty(json)) { criteria.Add(MakeCriterion(provider.Id, json)); }
@@ -238,25 +238,25 @@ namespace ItemFavoriteFramework
         {
             string desc = WishlistProviders.Describe(providerId, json);
             if (string.IsNullOrEmpty(desc)) { desc = json.Length > 60 ? json.Substring(0, 60) + "..." : json; }
-            if (desc.Length > 128) { desc = desc.Substring(0, 128); }
+            if (desc.Length > WishlistData.MaxDescLength) { desc = desc.Substring(0, WishlistData.MaxDescLength); }
 
             return new WishlistCriterion { Provider = providerId, Json = json, Desc = desc };
         }
 
         internal static WishResult Add(string prefab, List<WishlistCriterion> criteria, bool autoNeed)
         {
-            if (string.IsNullOrEmpty(prefab) || prefab.Length > 64) { return WishResult.InvalidItem; }
+            if (string.IsNullOrEmpty(prefab) || prefab.Length > WishlistData.MaxPrefabLength) { return WishResult.InvalidItem; }
 
             WishlistData data;
             if (!WishlistStore.TryGet(out data)) { return WishResult.NotReady; }
             if (WishlistStore.ReadOnly) { return WishResult.ReadOnly; }
 
             criteria = criteria ?? new List<WishlistCriterion>();
-            if (criteria.Count > 4) { return WishResult.InvalidItem; }
+            if (criteria.Count > WishlistData.MaxCriteria) { return WishResult.InvalidItem; }
             foreach (WishlistCriterion c in criteria)
             {
-                if (string.IsNullOrEmpty(c.Provider) || c.Provider.Length > 64
-                    || (c.Json ?? "").Length > 1024)
+                if (string.IsNullOrEmpty(c.Provider) || c.Provider.Length > WishlistData.MaxProviderLength
+                    || (c.Json ?? "").Length > WishlistData.MaxCriterionJson)
                 {
                     return WishResult.InvalidItem;
                 }
@@ -266,7 +266,7 @@ namespace ItemFavoriteFramework
             {
                 if (SameEntry(existing, prefab, criteria)) { return WishResult.Unchanged; }
             }
-            if (data.Entries.Count >= 500) { return WishResult.Full; }
+            if (data.Entries.Count >= WishlistData.MaxEntries) { return WishResult.Full; }
 
             WishlistEntry entry = new WishlistEntry { Id = data.NextId++, Prefab = prefab, AutoNeed = autoNeed };
             entry.Criteria.AddRange(criteria);
@@ -294,10 +294,10 @@ namespace ItemFavoriteFramework
             if (WishlistStore.ReadOnly) { return WishResult.ReadOnly; }
 
             // The same limits as Add: the saved list is read back under them.
-            if (edited.Criteria.Count > 4) { return WishResult.InvalidItem; }
+            if (edited.Criteria.Count > WishlistData.MaxCriteria) { return WishResult.InvalidItem; }
             foreach (WishlistCriterion c in edited.Criteria)
             {
-                if (string.IsNullOrEmpty(c.Provider) || c.Provider.Length > 64 || (c.Json ?? "").Length > 1024) { return WishResult.InvalidItem; }
+                if (string.IsNullOrEmpty(c.Provider) || c.Provider.Length > WishlistData.MaxProviderLength || (c.Json ?? "").Length > WishlistData.MaxCriterionJson) { return WishResult.InvalidItem; }
             }
 
             int index = data.Entries.FindIndex(e => e.Id == edited.Id);
@@ -383,7 +383,7 @@ namespace ItemFavoriteFramework
                 string json = kv.Value as string ?? SimpleJson.SimpleJson.SerializeObject(kv.Value);
                 criteria.Add(MakeCriterion(kv.Key, json));
             }
-            return criteria.Count <= 4;
+            return criteria.Count <= WishlistData.MaxCriteria;
         }
 
         internal static string Describe(WishlistEntry entry)
