@@ -38,7 +38,7 @@ namespace ItemFavoriteFramework
             return ValConfig.ConfigPollIntervalSeconds == null ? FallbackPollSeconds : ValConfig.ConfigPollIntervalSeconds.Value;
         }
 
-        private static ConfigFileWatcherBehaviour watchProcess;
+        private static ConfigFileWatcherBehaviour watcherBehaviour;
         internal class ConfigFileWatcherBehaviour : MonoBehaviour
         {
             float nextPollTime;
@@ -80,11 +80,11 @@ namespace ItemFavoriteFramework
         internal static void Initialize()
         {
             // Further calls keep the single behaviour that already exists.
-            if (watchProcess != null) { return; }
+            if (watcherBehaviour != null) { return; }
             GameObject go = new GameObject("ItemFavoriteFramework_ConfigFileWatcher");
             UnityEngine.Object.DontDestroyOnLoad(go);
             go.hideFlags = HideFlags.HideAndDontSave;
-            watchProcess = go.AddComponent<ConfigFileWatcherBehaviour>();
+            watcherBehaviour = go.AddComponent<ConfigFileWatcherBehaviour>();
             Logger.LogDebug("ConfigFileWatcher initialized.");
         }
 

@@ -68,18 +68,18 @@ namespace ItemFavoriteFramework
                     return false;
                 }
 
-                MarkData data1 = new MarkData();
-                data1.FavoriteGeneration = pkg.ReadInt();
-                data1.TrashGeneration = pkg.ReadInt();
-                data1.QssImported = pkg.ReadBool();
+                MarkData parsed = new MarkData();
+                parsed.FavoriteGeneration = pkg.ReadInt();
+                parsed.TrashGeneration = pkg.ReadInt();
+                parsed.QssImported = pkg.ReadBool();
 
                 int slotCount = pkg.ReadInt();
-                for (int i = 0; i < slotCount; i++) data1.Slots.Add(pkg.ReadVector2i());
+                for (int i = 0; i < slotCount; i++) parsed.Slots.Add(pkg.ReadVector2i());
 
-                ReadNames(pkg, data1.FavoriteTypes);
-                ReadNames(pkg, data1.TrashTypes);
+                ReadNames(pkg, parsed.FavoriteTypes);
+                ReadNames(pkg, parsed.TrashTypes);
 
-                data = data1;
+                data = parsed;
                 return true;
             }
             catch (Exception e)

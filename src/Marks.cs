@@ -109,13 +109,13 @@ namespace ItemFavoriteFramework
             }
             else
             {
-                var removedName = data.FavoriteTypes.Remove(name);
+                var changed = data.FavoriteTypes.Remove(name);
                 if (InstanceMarkUnchecked(item) == ItemMark.Favorite)
                 {
                     Unstamp(item, owningInventory);
-                    removedName = true;
+                    changed = true;
                 }
-                if (!removedName) return MarkResult.Unchanged;
+                if (!changed) return MarkResult.Unchanged;
             }
             MarkStore.Commit();
             MarkEvents.Raise(item, MarkEvents.Favorite, favorited);

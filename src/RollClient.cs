@@ -157,8 +157,8 @@ internal static class RollClient
         roll.Source = pkg.ReadString();
         roll.RequesterPid = pkg.ReadLong();
 
-        int members = pkg.ReadInt();
-        for (int i = 0; i < members; i++) roll.Members.Add(pkg.ReadLong());
+        int memberCount = pkg.ReadInt();
+        for (int i = 0; i < memberCount; i++) roll.Members.Add(pkg.ReadLong());
 
         roll.RollId = RollIds.Format(roll.Drop, roll.Nonce);
         roll.StartedAt = Time.realtimeSinceStartup;

@@ -141,12 +141,12 @@ namespace ItemFavoriteFramework
             }
 
             // These are checked for everyone, the host included.
-            int serverBusy = 0;
+            int activeRolls = 0;
             foreach (ServerRoll r in rolls.Values)
             {
-                if (r.Phase != ServerRollPhase.Free) serverBusy++;
+                if (r.Phase != ServerRollPhase.Free) activeRolls++;
             }
-            if (serverBusy >= LootConfig.MaxActiveRolls.Value) return "serverBusy";
+            if (activeRolls >= LootConfig.MaxActiveRolls.Value) return "serverBusy";
 
             if (memberIds == null || memberIds.Count == 0) return "noMembers";
 

@@ -97,8 +97,8 @@ internal static class SpriteFactory
         const float straightHalf = 54f - arcRadius;
         const float quarterPath = 2f * straightHalf + Mathf.PI * arcRadius / 2f;
         const float period = quarterPath / 2f;
-        const float fillRadius = 1.9000001f;
-        const float muteHalf = 3.6000001f;
+        const float fillRadius = strokeHalf - 1f;
+        const float muteHalf = strokeHalf + 0.7f;
         const float resolveStep = 0.25f;
         const int textureSize = 128;
 
@@ -115,41 +115,41 @@ internal static class SpriteFactory
 
                 float px = x + 0.5f - textureSize / 2f;
                 float py = y + 0.5f - textureSize / 2f;
-                float distanceToQuadrant = px - Mathf.Clamp(px, -straightHalf, straightHalf);
-                float distanceToOtherQuadrant = py - Mathf.Clamp(py, -straightHalf, straightHalf);
-                float atCenterLine = Mathf.Sqrt(distanceToQuadrant * distanceToQuadrant + distanceToOtherQuadrant * distanceToOtherQuadrant);
-                float across = atCenterLine - arcRadius;
-                if (atCenterLine == 0f || Mathf.Abs(across) > 10f) // well outside the drawn band, all clear
+                float outsideX = px - Mathf.Clamp(px, -straightHalf, straightHalf);
+                float outsideY = py - Mathf.Clamp(py, -straightHalf, straightHalf);
+                float fromCore = Mathf.Sqrt(outsideX * outsideX + outsideY * outsideY);
+                float across = fromCore - arcRadius;
+                if (fromCore == 0f || Mathf.Abs(across) > 10f) // well outside the drawn band, all clear
                 {
                     continue;
                 }
 
-                float angle = Mathf.Atan2(distanceToOtherQuadrant, distanceToQuadrant);
+                float angle = Mathf.Atan2(outsideY, outsideX);
                 if (angle < 0f)
                 {
                     angle += 2f * Mathf.PI;
                 }
                 int quarterTurns = (int)(angle / (0.5f * Mathf.PI)) & 3; // same cords in each of the four quadrants
-                float alongArc = px;
-                float otherAlong = py;
+                float localX = px;
+                float localY = py;
                 for (int i = 0; i < quarterTurns; i++)
                 {
-                    float rotated = alongArc;
-                    alongArc = otherAlong;
-                    otherAlong = -rotated;
+                    float rotated = localX;
+                    localX = localY;
+                    localY = -rotated;
                 }
 
                 // Position along the closed centre line: straight side first, then the rounded corner.
                 float position;
                 float outerReach;
-                if (otherAlong <= straightHalf)
+                if (localY <= straightHalf)
                 {
-                    position = otherAlong;
+                    position = localY;
                     outerReach = 1f;
                 }
                 else
                 {
-                    position = straightHalf + arcRadius * Mathf.Atan2(otherAlong - straightHalf, Mathf.Max(alongArc - straightHalf, 1e-6f));
+                    position = straightHalf + arcRadius * Mathf.Atan2(localY - straightHalf, Mathf.Max(localX - straightHalf, 1e-6f));
                     outerReach = (arcRadius + across) / arcRadius;
                 }
                 position += quarterTurns * quarterPath;
@@ -192,16 +192,16 @@ internal static class SpriteFactory
     /// </summary>
     private static float CordSide(float along, float period, float ramp, float plateau)
     {
-        float inPartialPeriod = Mathf.Abs(Mathf.Repeat(along, period) - period / 2f);
-        if (inPartialPeriod <= plateau)
+        float fromMiddle = Mathf.Abs(Mathf.Repeat(along, period) - period / 2f);
+        if (fromMiddle <= plateau)
         {
             return -1f;
         }
-        if (inPartialPeriod >= plateau + ramp)
+        if (fromMiddle >= plateau + ramp)
         {
             return 1f;
         }
-        return -Mathf.Cos(Mathf.PI * (inPartialPeriod - plateau) / ramp);
+        return -Mathf.Cos(Mathf.PI * (fromMiddle - plateau) / ramp);
     }
 
     /// <summary>A light, slightly shaded rope core inside a dark outline.</summary>

@@ -455,8 +455,8 @@ internal static class WishlistPanel
             Wishlists.DisplayName(editing.Prefab) + "  [" + editing.Prefab + "]",
             19, TextAnchor.MiddleLeft, Jotunn.Managers.GUIManager.Instance.ValheimYellow);
 
-        GameObject anRow = ConfigUI.NewLayoutRow(content, width, 34f);
-        ConfigUI.AddToggleRow(anRow.transform, width, labelW,
+        GameObject autoNeedRow = ConfigUI.NewLayoutRow(content, width, 34f);
+        ConfigUI.AddToggleRow(autoNeedRow.transform, width, labelW,
             ConfigUI.L("$iff_wishlist_auto_need_long", "Vote Need automatically"),
             editing.AutoNeed, on => editing.AutoNeed = on);
 

@@ -241,11 +241,11 @@ internal static class WishlistPatches
             try
             {
                 // The lock's and the wishlist's lines, in that order.
-                string lock_ = LockLine(__instance);
+                string lines = LockLine(__instance);
                 string wish = Lines(__instance.m_itemData, includeLocal: true);
-                if (wish.Length > 0) lock_ = lock_.Length > 0 ? lock_ + "\n" + wish : wish;
+                if (wish.Length > 0) lines = lines.Length > 0 ? lines + "\n" + wish : wish;
 
-                if (lock_.Length > 0) __result += "\n" + lock_;
+                if (lines.Length > 0) __result += "\n" + lines;
             }
             catch (Exception e)
             {
