@@ -353,8 +353,7 @@ namespace ItemFavoriteFramework
         {
             // rollId and error are passed on as out arguments, so both are overwritten on every
             // call, whether it succeeds or not.
-            bool ok = RollClient.StartRoll(drop, Json.ParseIdList(playerIdsJson), optionsJson, out rollId, out error);
-            return ok;
+            return RollClient.StartRoll(drop, Json.ParseIdList(playerIdsJson), optionsJson, out rollId, out error);
         }
 
         /// <summary>
@@ -431,10 +430,10 @@ namespace ItemFavoriteFramework
         /// <summary>1=Pass, 2=Greed, 3=Need, matching the format constants.</summary>
         public static bool SubmitRollVote(string rollId, int choice)
         {
-            // Values outside 1..3 are rejected before the byte cast, so 0 or 4 returns false
+            // Values outside 1..3 are rejected before the cast, so 0 or 4 returns false
             // without reaching RollClient.
             if (choice < RollPass || choice > RollNeed) { return false; }
-            return RollClient.Vote(rollId, (RollChoice)(byte)choice);
+            return RollClient.Vote(rollId, (RollChoice)choice);
         }
 
         public static void AddRollListener(Action<string> listener) { RollEvents.Add(listener); }

@@ -51,7 +51,7 @@ namespace ItemFavoriteFramework
 
         internal static bool IsPlayerInventory(Inventory inventory)
         {
-            return inventory != null && Player.m_localPlayer != null && inventory == ((Humanoid)Player.m_localPlayer).GetInventory();
+            return inventory != null && Player.m_localPlayer != null && inventory == Player.m_localPlayer.GetInventory();
         }
 
         // ------------------------------------------------------------------

@@ -49,12 +49,10 @@ namespace ItemFavoriteFramework
             _group.blocksRaycasts = cursorOnGui;
             _group.interactable = cursorOnGui;
 
-            float duration = 1f;
-            Vector2 size;
             foreach (KeyValuePair<ClientRoll, RectTransform> timer in _timers)
             {
-                duration = Mathf.Max(1f, timer.Key.EndsAt - timer.Key.StartedAt);
-                size = timer.Value.sizeDelta;
+                float duration = Mathf.Max(1f, timer.Key.EndsAt - timer.Key.StartedAt);
+                Vector2 size = timer.Value.sizeDelta;
                 size.x = _barWidth * Mathf.Clamp01(timer.Key.SecondsLeft / duration);
                 timer.Value.sizeDelta = size;
             }

@@ -63,7 +63,7 @@ namespace ItemFavoriteFramework
                 if (!Wishlists.IsWishlisted(drop.m_itemData)) continue;
 
                 seenDrops.Add(zdo.m_uid);
-                ((Character)player).Message(MessageHud.MessageType.TopLeft, RollClient.Localize("$iff_wish_drop_nearby", ItemNames.Of(drop.m_itemData)), 0, drop.m_itemData.GetIcon());
+                player.Message(MessageHud.MessageType.TopLeft, RollClient.Localize("$iff_wish_drop_nearby", ItemNames.Of(drop.m_itemData)), 0, drop.m_itemData.GetIcon());
             }
         }
 

@@ -213,7 +213,7 @@ internal static class WishlistPanel
             ConfigUI.AddText(row.transform, TextX, 0f, textW, 40f, Wishlists.Describe(current),
                 15, TextAnchor.MiddleLeft);
 
-            ConfigUI.AddToggle(row.transform, cw - 290f, 8f, BodyX, current.AutoNeed, value =>
+            ConfigUI.AddToggle(row.transform, cw - 290f, 8f, 24f, current.AutoNeed, value =>
                 {
                     WishlistEntry changed = current.Clone();
                     changed.AutoNeed = value;
@@ -690,8 +690,7 @@ internal static class WishlistPanel
             return;
         }
 
-        int count;
-        count = WishlistStore.TryGet(out WishlistData data) ? data.Entries.Count : 0;
+        int count = WishlistStore.TryGet(out WishlistData data) ? data.Entries.Count : 0;
 
         string sharing;
         if (!ClientSession.WishlistsEnabled)
